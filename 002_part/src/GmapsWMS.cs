@@ -110,6 +110,27 @@ namespace gmapsWMS
             MoveMapSurfaceEntitiesToBottom();
         }
 
+        void MoveMapSurfaceEntitiesToBottom()
+        {
+            Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            Database db = doc.Database;
+            using (Transaction ts = db.TransactionManager.StartTransaction())
+            {
+                BlockTableRecord btr = ts.GetObject(db.CurrentSpaceId, OpenMode.ForRead) as BlockTableRecord;
+                ObjectIdCollection ids = new ObjectIdCollection();
+                foreach (ObjectId id in btr)
+                {
+                    if (id.ObjectClass.Name.Contains("MapSurface"))
+                    {
+                        ids.Add(id);
+                    }
+                }
+                DrawOrderTable dot = ts.GetObject(btr.DrawOrderTableId, OpenMode.ForWrite) as DrawOrderTable;
+                dot.MoveToBottom(ids);
+                ts.Commit();
+            }
+        }
+
         void SaveCurrentView()
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
