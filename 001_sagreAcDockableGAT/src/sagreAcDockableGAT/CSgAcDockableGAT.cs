@@ -213,6 +213,7 @@ namespace dockableGAT
                 }
 
                 p = _ps.Add(objLabel, theUri);
+                _ps.Visible = true;
 
             }
             catch (Autodesk.AutoCAD.Runtime.Exception ex)
