@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
-using Autodesk.Gis.Map.Platform;
 
 namespace AcadHost
 {
