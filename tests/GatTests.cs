@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Windows.Forms;
 using AcadHost;
 using Xunit;
 
@@ -31,7 +32,12 @@ namespace Tests
         [Fact]
         public void OpenUrlShowsThePageInASetNamedByTheLabel()
         {
-            string output = Acad.Run("OPENOBJECTURLCMD", "http://localhost:1/page", "Obj 7");
+            // The user clicks OK on the error dialog
+            Timer ok = new Timer { Interval = 100, Enabled = true };
+            ok.Tick += (sender, e) => Application.OpenForms.Cast<Form>().ToList().ForEach(form => form.Close());
+            string output = Acad.Run("OPENOBJECTURLCMD", "", "Obj 7", "OPENOBJECTURLCMD", "http://localhost:1/page", "Obj 7");
+            ok.Dispose();
+            Assert.Contains("openDockableGATInvalid URI: The URI is empty.", output);
             Assert.Contains("Palette Obj 7 loaded http://localhost:1/page :", output);
             Assert.Contains("PaletteSet Obj 7 shown", output);
         }

@@ -216,7 +216,7 @@ namespace dockableGAT
                 _ps.Visible = true;
 
             }
-            catch (Autodesk.AutoCAD.Runtime.Exception ex)
+            catch (System.Exception ex) when (ex is Autodesk.AutoCAD.Runtime.Exception || ex is UriFormatException)
             {
                 ed.WriteMessage("\nopenDockableGAT" + ex.Message);
                 System.Windows.Forms.MessageBox.Show(ex.Message);
