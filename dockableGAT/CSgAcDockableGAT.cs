@@ -1,7 +1,6 @@
 using System;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Interop;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Windows;
 using System.Collections.Generic;
@@ -195,7 +194,6 @@ namespace dockableGAT
         {
             try
             {
-                AcadPreferences acPreferences = (AcadPreferences)(Application.Preferences);
                 if (_ps == null)
                 {
                     _ps = new PaletteSet(objLabel);

@@ -7,7 +7,6 @@ using System.Net;
 using AcadHost;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Interop;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Gis.Map.Platform;
 
@@ -34,17 +33,11 @@ namespace Autodesk.AutoCAD.Runtime
     }
 }
 
-namespace Autodesk.AutoCAD.Interop
-{
-    public class AcadPreferences { }
-}
-
 namespace Autodesk.AutoCAD.ApplicationServices
 {
     public static class Application
     {
         public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
-        public static object Preferences => new AcadPreferences();
     }
 
     public class DocumentCollection
